@@ -1,0 +1,62 @@
+using global::Google_Maps_Scraper_PRO.Common;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading.Tasks;
+using global::RestSharp;
+
+namespace Google_Maps_Scraper_PRO.Common
+{
+    class AppVersionChecker
+    {
+        public const string AppVersionCheckURL = "https://vendor.example/en-distributives/google-maps-scraper-pro-plus-y67xv2/app.json";
+
+        /// <summary>
+        /// Fetches release data in the background and shows the new-version window when the
+        /// published version is higher. Any failure, including a missing "app-version" key, is sent
+        /// as a crash report and otherwise ignored.
+        /// </summary>
+        public static void CheckAppNewRelease(MainWindow mainWindowLink)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    RestClient restClient = new RestClient();
+                    RestRequest request = new RestRequest(AppVersionCheckURL, Method.Get);
+                    var response = restClient.ExecuteGetAsync(request);
+                    response.Wait();
+                    string responseBody = response.Result.Content;
+                    Dictionary<string, string> AppVersionEncodedData = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
+
+                    // Dots are removed and the remaining digits are compared as a number, e.g.
+                    // "2.3.1" becomes 231. A string that does not parse counts as 0.
+                    string currentAppVersion = App.GetAppVersion().Replace(".", "");
+                    double currentAppVersionNumber = 0;
+                    double.TryParse(currentAppVersion, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture.NumberFormat, out currentAppVersionNumber);
+
+                    string latestAppVersion = AppVersionEncodedData["app-version"].Replace(".", "");
+                    double latestAppVersionNumber = 0;
+                    double.TryParse(latestAppVersion, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture.NumberFormat, out latestAppVersionNumber);
+
+                    if(latestAppVersionNumber > currentAppVersionNumber)
+                    {
+                        // The window has to be created on the UI thread, so it goes through the
+                        // main window's Dispatcher.
+                        mainWindowLink.Dispatcher.Invoke(() =>
+                        {
+                            NewAppVersionModal newAppVersionModal = new NewAppVersionModal(AppVersionEncodedData);
+                            newAppVersionModal.Show();
+                        });
+                    }
+                }
+                catch(Exception ex)
+                {
+                    APICrashReporter.SendCrashReport("UI", App.GetAppVersion(), ex, "Exception during app new version check");
+                }
+                return;
+            });
+        }
+    }
+}
