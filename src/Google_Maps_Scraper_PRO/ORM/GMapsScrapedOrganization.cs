@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using Google_Maps_Scraper_PRO.Common;
 using Google_Maps_Scraper_PRO.Scraper;
@@ -204,6 +206,14 @@ namespace Google_Maps_Scraper_PRO.ORM
                     GMapsLink, OrganizationName, SearchRequest, ProjectLink.ProjectScraperProperties.SearchLanguage);
                APICrashReporter.SendCrashReport("SCRAPED_ORGANIZATION_SAVING", App.GetAppVersion(), ex, "Organization HDD flush error; Additional data = " + CrashData);
             }
+        }
+
+        /// <summary>
+        /// The listing's text fields in the order the class declares them; the exports write these.
+        /// </summary>
+        public static PropertyInfo[] GetTextFields()
+        {
+            return typeof(GMapsScrapedOrganization).GetProperties().Where(Field => Field.PropertyType == typeof(string)).OrderBy(Field => Field.MetadataToken).ToArray();
         }
 
         /// <summary>
