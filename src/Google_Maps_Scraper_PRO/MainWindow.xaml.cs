@@ -36,7 +36,8 @@ namespace Google_Maps_Scraper_PRO
             ScraperResultsStorage.RefreshProjectsList();
 
             DataContext = LoadSettings();
-            HandleColoringOfGEOButton();
+            // Once loaded, the inputs hold the settings' values.
+            Loaded += (sender, args) => HandleColoringOfGEOButton();
             Closing += MainWindow_Closing;
 
             AppVersionChecker.CheckAppNewRelease(this);

@@ -562,7 +562,7 @@ namespace Google_Maps_Scraper_PRO.UIElements
                 foreach (string Substring in (Properties.ContactsPageURLSubstrings ?? "").Split(','))
                 {
                     if (ContactsLink != null) { break; }
-                    if (Substring.Trim() == "" || Substring.Contains("'")) { continue; }
+                    if (Substring.Trim() == "") { continue; }
                     ContactsLink = MainPage.QuerySelector(string.Format(ConfigtMe.GetParam("CSS_SELECTORS", "organization_website_contacts_page_link_anyword"), Substring.Trim()));
                 }
                 if (ContactsLink != null)
