@@ -250,9 +250,7 @@ namespace Google_Maps_Scraper_PRO.UIElements
 
                 if (SkipReason != null)
                 {
-                    Project.SkippedOrganizationsBuffer.Enqueue(Organization);
-                    Project.WriteToLogFile(string.Format("Organization skipped ({0}): {1} {2}", SkipReason, Name, Link), GMapsScrapingProject.LogMessageType.Info);
-                    ScraperLink.UpdateScrapingStats(SkippedOrganizationsCount: 1);
+                    SkipOrganization(Organization, SkipReason, Name);
                 }
                 else
                 {
@@ -390,9 +388,7 @@ namespace Google_Maps_Scraper_PRO.UIElements
             string SkipReason = GetSkipReason(Scraped);
             if (SkipReason != null)
             {
-                Project.SkippedOrganizationsBuffer.Enqueue(Organization);
-                Project.WriteToLogFile(string.Format("Organization skipped ({0}): {1} {2}", SkipReason, Scraped.OrganizationName, Scraped.GMapsLink), GMapsScrapingProject.LogMessageType.Info);
-                ScraperLink.UpdateScrapingStats(SkippedOrganizationsCount: 1);
+                SkipOrganization(Organization, SkipReason, Scraped.OrganizationName);
                 return;
             }
 
@@ -446,6 +442,16 @@ namespace Google_Maps_Scraper_PRO.UIElements
             string Saved = string.Format("Organization scraped: {0} ({1})", Scraped.OrganizationName, Scraped.GMapsLink);
             Project.WriteToLogFile(Saved, GMapsScrapingProject.LogMessageType.Info);
             mainWindowLink.AddLogEntry(Saved);
+        }
+
+        /// <summary>
+        /// Puts the listing among the skipped ones, with the reason in the project log.
+        /// </summary>
+        private void SkipOrganization(GMapsOrganizationToScrape Organization, string SkipReason, string Name)
+        {
+            Project.SkippedOrganizationsBuffer.Enqueue(Organization);
+            Project.WriteToLogFile(string.Format("Organization skipped ({0}): {1} {2}", SkipReason, Name, Organization.GMapsLink), GMapsScrapingProject.LogMessageType.Info);
+            ScraperLink.UpdateScrapingStats(SkippedOrganizationsCount: 1);
         }
 
         /// <summary>
