@@ -165,7 +165,7 @@ namespace Google_Maps_Scraper_PRO.Export
             string Query = string.Format("SELECT `OrganizationGMapsId` FROM `{0}organizations` WHERE `OrganizationGMapsId` = @OrganizationGMapsId LIMIT 1", TablesPrefix);
             using (MySqlCommand Command = new MySqlCommand(Query, Connection))
             {
-                Command.Parameters.AddWithValue("@OrganizationGMapsId", ValuesProcessor.ProcessMySQLValue(Organization.OrganizationGMapsId, IdColumnLength));
+                Command.Parameters.AddWithValue("@OrganizationGMapsId", ProcessParameterValue(Organization.OrganizationGMapsId, IdColumnLength));
                 List<List<object>> Rows = new List<List<object>>();
                 List<string> ColumnNames = new List<string>();
                 using (MySqlDataReader Reader = Command.ExecuteReader())
@@ -195,18 +195,18 @@ namespace Google_Maps_Scraper_PRO.Export
                 Values["SearchPositionNumberOverall"] = Organization.SearchPositionNumberOverall;
                 foreach (PropertyInfo Field in GMapsScrapedOrganization.GetTextFields())
                 {
-                    Values[Field.Name] = ValuesProcessor.ProcessMySQLValue((string)Field.GetValue(Organization), ColumnLength(Field.Name));
+                    Values[Field.Name] = ProcessParameterValue((string)Field.GetValue(Organization), ColumnLength(Field.Name));
                 }
                 InsertRow(Transaction, "organizations", Values);
 
                 foreach (GMapsOrganizationScrapedReview Review in Organization.OrganizationScrapedReviews)
                 {
                     Values.Clear();
-                    Values["OrganizationGUID"] = ValuesProcessor.ProcessMySQLValue(Organization.OrganizationGUID, IdColumnLength);
-                    Values["OrganizationGMapsId"] = ValuesProcessor.ProcessMySQLValue(Organization.OrganizationGMapsId, IdColumnLength);
+                    Values["OrganizationGUID"] = ProcessParameterValue(Organization.OrganizationGUID, IdColumnLength);
+                    Values["OrganizationGMapsId"] = ProcessParameterValue(Organization.OrganizationGMapsId, IdColumnLength);
                     foreach (FieldInfo Field in GetReviewTextFields())
                     {
-                        Values[Field.Name] = ValuesProcessor.ProcessMySQLValue((string)Field.GetValue(Review), TextColumnLength);
+                        Values[Field.Name] = ProcessParameterValue((string)Field.GetValue(Review), TextColumnLength);
                     }
                     InsertRow(Transaction, "reviews", Values);
                 }
@@ -238,6 +238,16 @@ namespace Google_Maps_Scraper_PRO.Export
         private static int ColumnLength(string FieldName)
         {
             return FieldName == "OrganizationGMapsId" || FieldName == "OrganizationGUID" ? IdColumnLength : TextColumnLength;
+        }
+
+        /// <summary>
+        /// ProcessMySQLValue doubles double quotes for quoted SQL literals, which a parameter does
+        /// not need, so the text between the quotes goes through it and the quotes stay single.
+        /// </summary>
+        private static string ProcessParameterValue(string Value, int MaxLength)
+        {
+            string Processed = string.Join("\"", (Value ?? "").Split('"').Select(Part => ValuesProcessor.ProcessMySQLValue(Part)));
+            return Processed.Length > MaxLength ? Processed.Substring(0, MaxLength) : Processed;
         }
 
         private static IEnumerable<FieldInfo> GetReviewTextFields()
