@@ -107,12 +107,9 @@ namespace Google_Maps_Scraper_PRO
                 foreach (GMapsOrganizationScrapedReview Review in Organization.OrganizationScrapedReviews)
                 {
                     XML.AppendLine("      <review>");
-                    foreach (FieldInfo Field in typeof(GMapsOrganizationScrapedReview).GetFields())
+                    foreach (FieldInfo Field in GMapsOrganizationScrapedReview.GetTextFields())
                     {
-                        if (Field.FieldType == typeof(string))
-                        {
-                            XML.AppendLine(string.Format("        <{0}>{1}</{0}>", Field.Name, ValuesProcessor.ProcessXMLValue((string)Field.GetValue(Review))));
-                        }
+                        XML.AppendLine(string.Format("        <{0}>{1}</{0}>", Field.Name, ValuesProcessor.ProcessXMLValue((string)Field.GetValue(Review))));
                     }
                     XML.AppendLine("      </review>");
                 }

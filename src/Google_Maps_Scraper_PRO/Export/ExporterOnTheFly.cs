@@ -104,7 +104,7 @@ namespace Google_Maps_Scraper_PRO.Export
                 OrganizationColumns.Add("INDEX (`OrganizationGMapsId`)");
 
                 List<string> ReviewColumns = new List<string>() { "`id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY", "`OrganizationGUID` VARCHAR(255) NULL", "`OrganizationGMapsId` VARCHAR(255) NULL" };
-                foreach (FieldInfo Field in GetReviewTextFields())
+                foreach (FieldInfo Field in GMapsOrganizationScrapedReview.GetTextFields())
                 {
                     ReviewColumns.Add(string.Format("`{0}` TEXT NULL", Field.Name));
                 }
@@ -204,7 +204,7 @@ namespace Google_Maps_Scraper_PRO.Export
                     Values.Clear();
                     Values["OrganizationGUID"] = ProcessParameterValue(Organization.OrganizationGUID, IdColumnLength);
                     Values["OrganizationGMapsId"] = ProcessParameterValue(Organization.OrganizationGMapsId, IdColumnLength);
-                    foreach (FieldInfo Field in GetReviewTextFields())
+                    foreach (FieldInfo Field in GMapsOrganizationScrapedReview.GetTextFields())
                     {
                         Values[Field.Name] = ProcessParameterValue((string)Field.GetValue(Review), TextColumnLength);
                     }
@@ -248,11 +248,6 @@ namespace Google_Maps_Scraper_PRO.Export
         {
             string Processed = string.Join("\"", (Value ?? "").Split('"').Select(Part => ValuesProcessor.ProcessMySQLValue(Part)));
             return Processed.Length > MaxLength ? Processed.Substring(0, MaxLength) : Processed;
-        }
-
-        private static IEnumerable<FieldInfo> GetReviewTextFields()
-        {
-            return typeof(GMapsOrganizationScrapedReview).GetFields().Where(Field => Field.FieldType == typeof(string));
         }
 
         /// <summary>

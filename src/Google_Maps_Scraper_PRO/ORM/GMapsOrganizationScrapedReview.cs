@@ -1,5 +1,7 @@
 using Google_Maps_Scraper_PRO.Scraper;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 
 namespace Google_Maps_Scraper_PRO.ORM
 {
@@ -23,5 +25,13 @@ namespace Google_Maps_Scraper_PRO.ORM
         public string ReviewThumbsUpValue = string.Empty; // how many people marked this review with a thumb up
 
         public List<DownloadedMediaResource> ReviewPhotos = new List<DownloadedMediaResource>();
+
+        /// <summary>
+        /// The review's text fields; the exports write these.
+        /// </summary>
+        public static FieldInfo[] GetTextFields()
+        {
+            return typeof(GMapsOrganizationScrapedReview).GetFields().Where(Field => Field.FieldType == typeof(string)).ToArray();
+        }
     }
 }
