@@ -10,6 +10,7 @@ namespace Google_Maps_Scraper_PRO.Tests
         {
             Assert.Equal("", ValuesProcessor.ProcessCSVValue(null));
             Assert.Equal("Joe's 'best' bar & grill", ValuesProcessor.ProcessCSVValue("Joe&#39;s \"best\"\r\n bar\n &amp;\r grill"));
+            Assert.Equal("Say 'hi'now", ValuesProcessor.ProcessCSVValue("Say &quot;hi&quot;&#13;&#10;now"));
         }
 
         [Fact]

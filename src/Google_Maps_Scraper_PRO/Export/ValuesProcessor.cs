@@ -15,6 +15,9 @@ namespace Google_Maps_Scraper_PRO.Export
                 return "";
             }
 
+            // Decoded first, so that encoded quotes and line breaks are cleaned up below too.
+            CSVValue = System.Web.HttpUtility.HtmlDecode(CSVValue);
+
             // Double quotes become single quotes and line breaks are removed, so each value stays
             // on one CSV line and needs no quote escaping.
             CSVValue = CSVValue.Replace("\"", "'");
@@ -22,8 +25,6 @@ namespace Google_Maps_Scraper_PRO.Export
             CSVValue = CSVValue.Replace("\r\n", "");
             CSVValue = CSVValue.Replace("\r", "");
             CSVValue = CSVValue.Replace("\n", "");
-
-            CSVValue = System.Web.HttpUtility.HtmlDecode(CSVValue);
 
             return CSVValue;
         }
