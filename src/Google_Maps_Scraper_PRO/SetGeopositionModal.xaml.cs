@@ -139,12 +139,11 @@ namespace Google_Maps_Scraper_PRO
                 }
                 else if (FirstCoordinateIndex != -1 && SecondCoordinateIndex == -1)
                 {
-                    // With no trailing slash, the cut ends at the first "z" in the whole URL and
-                    // the "z" is appended back, so a "z" earlier in the address would give a wrong
-                    // or failing Substring.
-                    if (MapCurrentCoordinatesFull.IndexOf("z") != -1)
+                    // With no trailing slash, the cut ends at the first "z" after "/@" and the "z"
+                    // is appended back.
+                    if (MapCurrentCoordinatesFull.IndexOf("z", FirstCoordinateIndex) != -1)
                     {
-                        int ZFromMapCoordinatesIndex = MapCurrentCoordinatesFull.IndexOf("z");
+                        int ZFromMapCoordinatesIndex = MapCurrentCoordinatesFull.IndexOf("z", FirstCoordinateIndex);
                         MapGeoCoordinates = MapCurrentCoordinatesFull.Substring(FirstCoordinateIndex, ZFromMapCoordinatesIndex - FirstCoordinateIndex);
                         MapGeoCoordinates = String.Format("{0}z", MapGeoCoordinates);
                         MapGeoCoordinates = MapGeoCoordinates.Trim(new char[] { '/' });

@@ -30,15 +30,15 @@ namespace Google_Maps_Scraper_PRO.Common
                     string responseBody = response.Result.Content;
                     Dictionary<string, string> AppVersionEncodedData = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
 
-                    // Dots are removed and the remaining digits are compared as a number, e.g.
-                    // "2.3.1" becomes 231. A string that does not parse counts as 0.
-                    string currentAppVersion = App.GetAppVersion().Replace(".", "");
-                    double currentAppVersionNumber = 0;
-                    double.TryParse(currentAppVersion, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture.NumberFormat, out currentAppVersionNumber);
+                    // Versions are compared part by part, e.g. "2.0" is higher than "1.10.0.0". A
+                    // string that does not parse counts as 0.0.
+                    string currentAppVersion = App.GetAppVersion();
+                    Version currentAppVersionNumber;
+                    if (!Version.TryParse(currentAppVersion, out currentAppVersionNumber)) { currentAppVersionNumber = new Version(); }
 
-                    string latestAppVersion = AppVersionEncodedData["app-version"].Replace(".", "");
-                    double latestAppVersionNumber = 0;
-                    double.TryParse(latestAppVersion, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture.NumberFormat, out latestAppVersionNumber);
+                    string latestAppVersion = AppVersionEncodedData["app-version"];
+                    Version latestAppVersionNumber;
+                    if (!Version.TryParse(latestAppVersion, out latestAppVersionNumber)) { latestAppVersionNumber = new Version(); }
 
                     if(latestAppVersionNumber > currentAppVersionNumber)
                     {

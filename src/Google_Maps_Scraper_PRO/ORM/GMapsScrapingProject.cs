@@ -144,13 +144,13 @@ namespace Google_Maps_Scraper_PRO.ORM
                 // mutexes) are left out, so project.json holds only settings, counters, dates and
                 // state, not scraped rows.
                 var ProjectJSON = JsonConvert.SerializeObject(this, Formatting.Indented);
-                // The project folder must already exist; this method never creates it, and a
-                // missing folder makes the save fail silently.
+                // The project folder must already exist; this method never creates it.
                 File.WriteAllText($"{ProjectPath}/project.json", ProjectJSON);
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
                 /* Do not sent crash report here, cause this issue can be a base for the another one eror */
+                WriteToLogFile($"Cannot save project.json: {ex.Message}", LogMessageType.Error);
             }
             /* Guard checkpoint - release mutex */
             SaveProjectFileMutex.ReleaseMutex();

@@ -446,20 +446,19 @@ namespace Google_Maps_Scraper_PRO.Scraper
                             break;
                         }
                     }
-                    // This is checked only after the lookup is finished. Until then, the run
-                    // continues past the limit.
-                    if (ActualScrapingProject.ScrapedOrganizationsBuffer.Count >= ActualScrapingProject.ProjectScraperProperties.OrganizationsToScrapeLimit)
+                }
+                // Checked whether or not the lookup is finished, so the run stops at the limit.
+                if (ActualScrapingProject.ScrapedOrganizationsBuffer.Count >= ActualScrapingProject.ProjectScraperProperties.OrganizationsToScrapeLimit)
+                {
+                    mainWindowLink.Dispatcher.Invoke(new Action(() =>
                     {
-                        mainWindowLink.Dispatcher.Invoke(new Action(() =>
-                        {
-                            StopScraping();
+                        StopScraping();
 
-                            MessageBox.Show("Scraping completed", "Success", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                        }));
-                        CheckIsScrapingFinishedThread.Abort();
-                        CheckIsScrapingFinishedThread = null;
-                        return;
-                    }
+                        MessageBox.Show("Scraping completed", "Success", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    }));
+                    CheckIsScrapingFinishedThread.Abort();
+                    CheckIsScrapingFinishedThread = null;
+                    return;
                 }
                 System.Threading.Thread.Sleep(5000);
             }
