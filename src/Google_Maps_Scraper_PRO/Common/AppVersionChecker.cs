@@ -2,7 +2,6 @@ using global::Google_Maps_Scraper_PRO.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Threading.Tasks;
 using global::RestSharp;
 
