@@ -32,12 +32,12 @@ namespace Google_Maps_Scraper_PRO.Scraper
         public GMapsScrapingProject ActualScrapingProject { get; set; }
         public ExporterOnTheFly OnTheFlyExporter { get; set; }
         public MainWindow mainWindowLink { get; set; }
-        public UIElements.UIChromiumElement organizationsLookupBrowser { get; set; }
+        public UIChromiumElement organizationsLookupBrowser { get; set; }
 
         // Threads: 
         private Thread ScrapingStarterThread;
         private Thread CheckIsScrapingFinishedThread { get; set; }
-        private Thread CalculateProjectFinisTimeThread { get; set; }
+        private Thread CalculateProjectFinishTimeThread { get; set; }
         private DateTime ScrapingStartedDateTime { get; set; }
 
         /// <summary>
@@ -117,8 +117,8 @@ namespace Google_Maps_Scraper_PRO.Scraper
             }));
 
             mainWindowLink.SetMainWindowActionString("Time left: calculating...");
-            CalculateProjectFinisTimeThread = new Thread(UpdateProjectFinishTimeThreadBody);
-            CalculateProjectFinisTimeThread.Start();
+            CalculateProjectFinishTimeThread = new Thread(UpdateProjectFinishTimeThreadBody);
+            CalculateProjectFinishTimeThread.Start();
 
             // On-the-fly export is optional. StopScraping stops it only if it was created here.
             if (ActualScrapingProject != null && ActualScrapingProject.ProjectScraperProperties != null && ActualScrapingProject.ProjectScraperProperties.IsExportOnTheFlyEnabled())
@@ -153,7 +153,7 @@ namespace Google_Maps_Scraper_PRO.Scraper
                 mainWindowLink.AddLogEntry("Initializing Chromium lookup instance...");
                 UIChromiumElement elem = new UIChromiumElement();
                 elem.mainWindowLink = mainWindowLink;
-                elem.TEXTBLOCK_BrowserNumber.Text = String.Format("Control Google Maps Browser (organization search)");
+                elem.TEXTBLOCK_BrowserNumber.Text = "Control Google Maps Browser (organization search)";
                 elem.IsOrganizationLookupControl = true;
                 elem.ScraperLink = this;
                 mainWindowLink.BrowsersListStackPanel.Children.Add(elem);
@@ -257,11 +257,11 @@ namespace Google_Maps_Scraper_PRO.Scraper
             }
 
             // Stop finish time calculation...
-            if (CalculateProjectFinisTimeThread != null)
+            if (CalculateProjectFinishTimeThread != null)
             {
                 // Aborting can throw if the thread is already finished, so errors are ignored
                 // here.
-                try { CalculateProjectFinisTimeThread.Abort(); CalculateProjectFinisTimeThread = null; }
+                try { CalculateProjectFinishTimeThread.Abort(); CalculateProjectFinishTimeThread = null; }
                 catch (Exception) { }
             }
 
@@ -302,12 +302,12 @@ namespace Google_Maps_Scraper_PRO.Scraper
             else
             {
                 // A total of 0 is replaced by 1 to avoid dividing by zero.
-                int divider = (int)totalOrganizations;
+                int divider = totalOrganizations;
                 if(divider == 0) { divider = 1; }
 
                 // The ratio is rounded before it is scaled. For example, 7 of 30 gives 0.2333,
                 // which rounds to 0.23 and shows as 23%.
-                CurrentProgress = Math.Round((double)((double)ActualScrapingProject.Metrics_ScrapedOrganizationsCount / divider), 2) * 100.0;
+                CurrentProgress = Math.Round((double)ActualScrapingProject.Metrics_ScrapedOrganizationsCount / divider, 2) * 100.0;
                 if (organizationsLeft == 0 && totalOrganizations == 0)
                 {
                     CurrentProgress = 0.0;
