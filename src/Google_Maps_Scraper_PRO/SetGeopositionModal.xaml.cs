@@ -79,10 +79,10 @@ namespace Google_Maps_Scraper_PRO
         {
             // Waits synchronously for the script result; on failure or a null result the caller
             // gets an empty string rather than null.
-            var TaskEvaluteFunctionsInCEF = AsyncHelpers.RunSync<CefSharp.JavascriptResponse>(() => CONTROLS_BrowserObject.EvaluateScriptAsync(JSScript));
-            if (TaskEvaluteFunctionsInCEF.Success)
+            var ScriptResponse = AsyncHelpers.RunSync<CefSharp.JavascriptResponse>(() => CONTROLS_BrowserObject.EvaluateScriptAsync(JSScript));
+            if (ScriptResponse.Success)
             {
-                if (TaskEvaluteFunctionsInCEF.Result != null) return TaskEvaluteFunctionsInCEF.Result.ToString();
+                if (ScriptResponse.Result != null) return ScriptResponse.Result.ToString();
                 else return String.Empty;
             }
             else return string.Empty;
@@ -189,10 +189,10 @@ namespace Google_Maps_Scraper_PRO
 
             // The third comma-separated part is the zoom, e.g. "@40.1,-73.9,15.5z" gives "15.5z"
             // and then 15.5.
-            string[] CoordinateArrayCorrectionLints = MapGeoCoordinates.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-            if (MapGeoCoordinates != string.Empty && CoordinateArrayCorrectionLints.Length >= 3)
+            string[] CoordinateParts = MapGeoCoordinates.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+            if (MapGeoCoordinates != string.Empty && CoordinateParts.Length >= 3)
             {
-                string ZoomIndex_FromCoordinates = CoordinateArrayCorrectionLints[2].ToLower().Replace("z", "");
+                string ZoomIndex_FromCoordinates = CoordinateParts[2].ToLower().Replace("z", "");
                 double ZoomIndex_InDoubleFormat = 0;
                 // An unparsable zoom leaves 0, which passes the limit check, so a malformed zoom
                 // is accepted.
@@ -213,8 +213,8 @@ namespace Google_Maps_Scraper_PRO
                 MessageBox.Show("Cannot set geoposition correctle. Please, contact support. Try to use only text GEO.");
 
                 // The live URL is read again so the crash report holds what the parser saw.
-                var ErrorMessage = EvaluateScriptAndGetResult("(function() { return window.location.href; }());");
-                var CrashMessage = $"Cannot set search coordinates properly; Details: URL={ErrorMessage}, ExtractedCoords={MapGeoCoordinates}";
+                var CurrentPageURL = EvaluateScriptAndGetResult("(function() { return window.location.href; }());");
+                var CrashMessage = $"Cannot set search coordinates properly; Details: URL={CurrentPageURL}, ExtractedCoords={MapGeoCoordinates}";
                 APICrashReporter.SendCrashReport("GEO_MODAL", App.GetAppVersion(), new Exception("Cannot set GEO coords"), CrashMessage);
                 return;
             }

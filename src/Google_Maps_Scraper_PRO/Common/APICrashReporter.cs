@@ -35,11 +35,11 @@ namespace Google_Maps_Scraper_PRO.Common
                     
                     try
                     {
-                        RestSharp.RestClient restRestClient = new RestClient("https://vendor.example/app-api/api.php");
+                        RestClient restClient = new RestClient("https://vendor.example/app-api/api.php");
                         RestRequest restRequest = new RestRequest();
                         restRequest.Method = Method.Post;
                         restRequest.AddParameter("action", "add-crash-report", ParameterType.GetOrPost, true);
-                        restRequest.AddParameter("KeyId", (-1), ParameterType.GetOrPost, true);
+                        restRequest.AddParameter("KeyId", -1, ParameterType.GetOrPost, true);
                         restRequest.AddParameter("AppName", "Google Maps Scraper PRO Plus", ParameterType.GetOrPost, true);
                         restRequest.AddParameter("CrashLevel", ReportLevel, ParameterType.GetOrPost, true);
                         restRequest.AddParameter("AppVersion", AppVersion, ParameterType.GetOrPost, true);
@@ -81,7 +81,7 @@ namespace Google_Maps_Scraper_PRO.Common
                         string SystemInfoJSON = JsonConvert.SerializeObject(SystemInfo);
                         restRequest.AddParameter("SystemInfo", SystemInfoJSON, ParameterType.GetOrPost, true);
 
-                        restRestClient.ExecutePostAsync(restRequest);
+                        restClient.ExecutePostAsync(restRequest);
                     }
                     catch(Exception)
                     {

@@ -27,7 +27,7 @@ namespace Google_Maps_Scraper_PRO.Common
                     var response = restClient.ExecuteGetAsync(request);
                     response.Wait();
                     string responseBody = response.Result.Content;
-                    Dictionary<string, string> AppVersionEncodedData = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
+                    Dictionary<string, string> AppNewReleaseInformation = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseBody);
 
                     // Versions are compared part by part, e.g. "2.0" is higher than "1.10.0.0". A
                     // string that does not parse counts as 0.0.
@@ -35,7 +35,7 @@ namespace Google_Maps_Scraper_PRO.Common
                     Version currentAppVersionNumber;
                     if (!Version.TryParse(currentAppVersion, out currentAppVersionNumber)) { currentAppVersionNumber = new Version(); }
 
-                    string latestAppVersion = AppVersionEncodedData["app-version"];
+                    string latestAppVersion = AppNewReleaseInformation["app-version"];
                     Version latestAppVersionNumber;
                     if (!Version.TryParse(latestAppVersion, out latestAppVersionNumber)) { latestAppVersionNumber = new Version(); }
 
@@ -45,7 +45,7 @@ namespace Google_Maps_Scraper_PRO.Common
                         // main window's Dispatcher.
                         mainWindowLink.Dispatcher.Invoke(() =>
                         {
-                            NewAppVersionModal newAppVersionModal = new NewAppVersionModal(AppVersionEncodedData);
+                            NewAppVersionModal newAppVersionModal = new NewAppVersionModal(AppNewReleaseInformation);
                             newAppVersionModal.Show();
                         });
                     }

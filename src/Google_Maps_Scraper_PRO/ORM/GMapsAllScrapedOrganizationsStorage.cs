@@ -24,8 +24,8 @@ namespace Google_Maps_Scraper_PRO.ORM
 
         public static string GetAllScrapedOrganizationsFileLink()
         {
-            string CommonAppDIr = CommonController.GetAppCommonDirectory();
-            return String.Format("{0}/all-scraped-organizations.txt", CommonAppDIr);
+            string CommonAppDir = CommonController.GetAppCommonDirectory();
+            return String.Format("{0}/all-scraped-organizations.txt", CommonAppDir);
         }
 
         public static void AddScrapedOrganization(GMapsScrapedOrganization ScrapedOrganization)
@@ -78,10 +78,10 @@ namespace Google_Maps_Scraper_PRO.ORM
         /// </summary>
         public static void LoadStorage()
         {
-            string File = GetAllScrapedOrganizationsFileLink();
-            if (System.IO.File.Exists(File))
+            string FilePath = GetAllScrapedOrganizationsFileLink();
+            if (File.Exists(FilePath))
             {
-                ScrapedOrganizationsDataCache = new ConcurrentBag<string>(System.IO.File.ReadAllLines(File));
+                ScrapedOrganizationsDataCache = new ConcurrentBag<string>(File.ReadAllLines(FilePath));
             }
         }
     }

@@ -250,7 +250,7 @@ namespace Google_Maps_Scraper_PRO.ORM
             // The settings file lives in the shared app directory, not in a project folder, so all
             // projects read and overwrite one settings.json.
             var AppRootDirectory = CommonController.GetAppCommonDirectory();
-            var SettingsDirectory = $@"{AppRootDirectory}/settings.json";
+            var SettingsFilePath = $@"{AppRootDirectory}/settings.json";
             // Serialization runs outside the try, so a serializer exception escapes to the caller
             // instead of showing the error box.
             var PropertiesJSON = Newtonsoft.Json.JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
@@ -258,13 +258,13 @@ namespace Google_Maps_Scraper_PRO.ORM
             {
                 // Overwrites the whole file in one call; a failure leaves whatever the write
                 // managed to produce.
-                System.IO.File.WriteAllText(SettingsDirectory, PropertiesJSON);
+                System.IO.File.WriteAllText(SettingsFilePath, PropertiesJSON);
             }
             catch (Exception ex)
             {
                 // The message blames directory access for any write failure, including a locked
                 // file or a full disk.
-                MessageBox.Show($"Cannot save scraper settings, directory accessing error = {SettingsDirectory}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show($"Cannot save scraper settings, directory accessing error = {SettingsFilePath}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // Unlike project saving and logging, a settings failure is reported both to the
                 // user and as a crash report.
                 APICrashReporter.SendCrashReport("Cannot save scraper settings on HDD", App.GetAppVersion(), ex, "Error during settings saving on HDD");
