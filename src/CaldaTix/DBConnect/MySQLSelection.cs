@@ -1,23 +1,5 @@
 using System;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Windows;
-using Form = System.Windows.Forms;
-using MySql.Data.MySqlClient;
-using System.Windows.Interop;
-using System.Windows.Controls;
 using System.Collections.Generic;
-using System.Windows.Threading;
-using System.Data.SqlClient;
-using CefSharp.Wpf;
-using CefSharp;
-using System.Linq;
-using OfficeOpenXml;
-using System.Data.SqlTypes;
-using System.Web;
-using HtmlAgilityPack;
-using System.Web.UI.WebControls;
-using System.Reflection.Emit;
-using System.Windows.Documents;
 
 namespace CaldaTix.DBConnect
 {

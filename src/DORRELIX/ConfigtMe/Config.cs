@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Threading;
-using System.Windows;
-using System.Windows.Documents;
 
 namespace DORRELIX.ConfigtMe
 {

@@ -1,6 +1,3 @@
-using ElteVel.VCPlusPlusRedistributableChecker;
-using Google_Maps_Scraper_PRO.Common;
-
 namespace ElteVel.VCPlusPlusRedistributableChecker
 {
     /// <summary>

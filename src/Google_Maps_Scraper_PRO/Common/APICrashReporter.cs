@@ -1,4 +1,3 @@
-using global::Google_Maps_Scraper_PRO.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

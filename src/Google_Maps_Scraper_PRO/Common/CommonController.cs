@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Windows;
-using Google_Maps_Scraper_PRO;
 
 namespace Google_Maps_Scraper_PRO.Common
 {

@@ -1,4 +1,3 @@
-using Google_Maps_Scraper_PRO.Common;
 using Google_Maps_Scraper_PRO.ORM;
 using Google_Maps_Scraper_PRO.UIElements;
 using Newtonsoft.Json;

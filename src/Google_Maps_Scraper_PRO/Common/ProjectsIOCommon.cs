@@ -1,8 +1,6 @@
 using System;
 using Google_Maps_Scraper_PRO.ORM;
-using Newtonsoft.Json;
 using System.IO;
-using Google_Maps_Scraper_PRO.Common;
 
 namespace Google_Maps_Scraper_PRO.Common
 {

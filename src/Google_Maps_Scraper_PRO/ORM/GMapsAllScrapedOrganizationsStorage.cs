@@ -1,10 +1,6 @@
 using Google_Maps_Scraper_PRO.Common;
-using Google_Maps_Scraper_PRO.Scraper;
-using MySql.Data.MySqlClient;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
-using System.Windows;
 using System.IO;
 using System.Threading;
 

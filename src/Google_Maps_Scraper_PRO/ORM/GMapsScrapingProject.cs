@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
-using Google_Maps_Scraper_PRO.Common;
-using Google_Maps_Scraper_PRO.ORM;
 using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using System.IO;

@@ -1,22 +1,9 @@
-using RestSharp;
 using System;
-using System.Linq;
 using Google_Maps_Scraper_PRO.Common;
 using Google_Maps_Scraper_PRO.ORM;
 using System.Threading;
-using System.Windows.Controls;
 using Google_Maps_Scraper_PRO.UIElements;
-using HtmlAgilityPack;
-using HtmlAgilityPack.CssSelectors;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System.Windows;
-using CefSharp.Wpf;
-using CefSharp;
-using System.Windows.Ink;
-using System.Linq.Expressions;
-using MySql.Data.MySqlClient;
-using OfficeOpenXml;
 using Google_Maps_Scraper_PRO.Export;
 
 namespace Google_Maps_Scraper_PRO.Scraper

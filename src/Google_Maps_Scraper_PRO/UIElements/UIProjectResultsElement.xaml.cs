@@ -2,7 +2,6 @@ using Google_Maps_Scraper_PRO.ORM;
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
