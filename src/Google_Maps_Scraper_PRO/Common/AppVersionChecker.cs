@@ -53,7 +53,6 @@ namespace Google_Maps_Scraper_PRO.Common
                 {
                     APICrashReporter.SendCrashReport("UI", App.GetAppVersion(), ex, "Exception during app new version check");
                 }
-                return;
             });
         }
     }

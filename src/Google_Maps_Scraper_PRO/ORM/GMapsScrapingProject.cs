@@ -180,7 +180,7 @@ namespace Google_Maps_Scraper_PRO.ORM
 
                 //Common log format is: [{time}|{MessageType}]: {MessageText};
                 //for example: [1/1/2022 12:12|info]: i'm goin for a walking in the forest.. ;
-                var LogMessage = $"[{DateTime.Now.ToString()}|{LogMessageTypeText}]: {LogMessageText};\r\n";
+                var LogMessage = $"[{DateTime.Now}|{LogMessageTypeText}]: {LogMessageText};\r\n";
                 // Creates log.txt on first use, but only if ProjectPath already exists; otherwise
                 // the line is silently dropped.
                 File.AppendAllText(LogFilePath, LogMessage);
@@ -210,8 +210,7 @@ namespace Google_Maps_Scraper_PRO.ORM
                 }
                 // A fresh GUID per snapshot means repeated captures of the same page never
                 // overwrite each other, and the folder count grows with every call.
-                var PageDebugID = Guid.NewGuid();
-                var PageDebugFolder = $"{AdditionalDebugFolder}/{PageDebugID.ToString()}";
+                var PageDebugFolder = $"{AdditionalDebugFolder}/{Guid.NewGuid()}";
                 // A newly generated GUID folder should not already exist; the check only avoids an
                 // error if one does.
                 if (!Directory.Exists(PageDebugFolder))
