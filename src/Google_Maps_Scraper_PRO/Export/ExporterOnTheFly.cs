@@ -21,6 +21,7 @@ namespace Google_Maps_Scraper_PRO.Export
         private const int ExportRoundSeconds = 5;
         private const int IdColumnLength = 255;
         private const int TextColumnLength = 16000;
+        private static readonly string IdColumnType = string.Format("VARCHAR({0}) NULL", IdColumnLength);
 
         private GMapsScraper ScraperLink { get; set; }
         private GMapsScraperProperties ExportProperties { get { return ScraperLink.ActualScrapingProject.ProjectScraperProperties; } }
@@ -99,11 +100,11 @@ namespace Google_Maps_Scraper_PRO.Export
                 List<string> OrganizationColumns = new List<string>() { "`id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY", "`EntryScrapedDateTime` DATETIME NULL", "`SearchRequestNumber` INT NOT NULL DEFAULT 0", "`SearchPositionNumberOverall` INT NOT NULL DEFAULT 0" };
                 foreach (PropertyInfo Field in GMapsScrapedOrganization.GetTextFields())
                 {
-                    OrganizationColumns.Add(string.Format("`{0}` {1}", Field.Name, ColumnLength(Field.Name) == IdColumnLength ? "VARCHAR(255) NULL" : "TEXT NULL"));
+                    OrganizationColumns.Add(string.Format("`{0}` {1}", Field.Name, ColumnLength(Field.Name) == IdColumnLength ? IdColumnType : "TEXT NULL"));
                 }
                 OrganizationColumns.Add("INDEX (`OrganizationGMapsId`)");
 
-                List<string> ReviewColumns = new List<string>() { "`id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY", "`OrganizationGUID` VARCHAR(255) NULL", "`OrganizationGMapsId` VARCHAR(255) NULL" };
+                List<string> ReviewColumns = new List<string>() { "`id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY", "`OrganizationGUID` " + IdColumnType, "`OrganizationGMapsId` " + IdColumnType };
                 foreach (FieldInfo Field in GMapsOrganizationScrapedReview.GetTextFields())
                 {
                     ReviewColumns.Add(string.Format("`{0}` TEXT NULL", Field.Name));
