@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using global::RestSharp;
+using RestSharp;
 
 namespace Google_Maps_Scraper_PRO.Common
 {

@@ -107,7 +107,7 @@ namespace Google_Maps_Scraper_PRO.Common
         /// </summary>
         public static string GetLocalIPAddress()
         {
-            var host = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
+            var host = Dns.GetHostEntry(Dns.GetHostName());
             foreach (var ip in host.AddressList)
             {
                 if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
